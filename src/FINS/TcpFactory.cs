@@ -149,10 +149,9 @@ namespace Zenrolor.Equip.OMRON.FINS
                 int k = 0;
                 for (int i = len; i > 0; i--)
                 {
-                    // Takes the last len*2 bytes. Each pair is written as hex and then parsed as
-                    // decimal, so 0x12,0x34 gives 1234. A byte containing A–F throws
-                    // FormatException.
-                    buff[k] = Convert.ToInt32(rtcp[rtcp.Length - i * 2].ToString("X2") + rtcp[rtcp.Length - i * 2 + 1].ToString("X2"));
+                    // Takes the last len*2 bytes. Each pair is written as hex and parsed as hex,
+                    // so 0x12,0x34 gives 0x1234.
+                    buff[k] = Convert.ToInt32(rtcp[rtcp.Length - i * 2].ToString("X2") + rtcp[rtcp.Length - i * 2 + 1].ToString("X2"), 16);
                     k++;
                 }
                 return true;
@@ -184,11 +183,10 @@ namespace Zenrolor.Equip.OMRON.FINS
 
         public bool Write(int block, int start, int[] buff)
         {
-            int datanum = 1;
-            string tmpstr = "46494E53000000";
-            // The length field is computed for one word: 2*1+1+25 = 28, sent as "1c". The count
-            // below is also fixed at 1, whatever buff.Length is.
-            tmpstr += Convert.ToString(2 * datanum + 1 + 25, 16).PadLeft(2, '0');
+            int datanum = buff.Length;
+            string tmpstr = "46494E53";
+            // The length field is 2*datanum+1+25 bytes in four bytes; one word gives "0000001c".
+            tmpstr += Convert.ToString(2 * datanum + 1 + 25, 16).PadLeft(8, '0');
             tmpstr += "0000000200000000";
             byte[] stcp = StringToBytes16(tmpstr);
             var rd = new Random((int)DateTime.Now.Ticks);
