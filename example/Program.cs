@@ -1,4 +1,4 @@
-// Does the equipment framework's part for one driver: creates its Equip, sets Name and
+// Does the equipment framework's part for one driver: creates its Equip, sets Name (FINS) and
 // Main.ConnType, calls Open, then one Read or Write, prints the results and State, and calls Close.
 using System;
 using System.Linq;
@@ -24,7 +24,6 @@ namespace Example
                 // StationNum, PortName, BaudRate, Parity, DataBits, StopBits, BuffSize
                 string[] s = args[1].Split(',');
                 equip = new Zenrolor.Equip.OMRON.HostLink.COM.Equip();
-                equip.Name = args[0];
                 equip.Main = new EquipMain
                 {
                     ConnType = new Zenrolor.Equips.Connection.COM.ConnType
