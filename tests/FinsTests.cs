@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using OmronPlc;
 using Xunit;
 using Zenrolor.Equip.OMRON.FINS.GroupNet;
@@ -51,6 +52,15 @@ namespace OmronTests
 
             Assert.False(NewEquip("PLC9").Open());
             Assert.False(NewEquip("PLC0").Open());
+
+            // A server that refuses the handshake with FINS/TCP error 0x24, then one that takes the
+            // connection and never answers.
+            TcpListener server = new TcpListener(IPAddress.Parse("127.0.0.4"), 9600);
+            server.Start();
+            server.AcceptTcpClientAsync().ContinueWith(t => t.Result.GetStream().Write(new byte[] { 0x46, 0x49, 0x4E, 0x53, 0, 0, 0, 8, 0, 0, 0, 3, 0, 0, 0, 0x24 }));
+            Assert.False(NewEquip("PLC1", "PLC1:127.0.0.4").Open());
+            Assert.False(NewEquip("PLC1", "PLC1:127.0.0.4").Open());
+            server.Stop();
         }
 
         [Fact]
@@ -76,6 +86,8 @@ namespace OmronTests
 
             Assert.True(equip.Write(200, 5, new object[] { 12, 345, 6789 }));
             Assert.Equal(new ushort[] { 12, 345, 6789 }, _plc.Words.Skip(205).Take(3));
+            Assert.True(equip.Write(200, 5, new object[] { -1, 2 }));
+            Assert.Equal(new ushort[] { 65535, 2 }, _plc.Words.Skip(205).Take(2));
             equip.Close();
         }
 
@@ -91,10 +103,10 @@ namespace OmronTests
         }
 
         [Fact]
-        public void GetIPSMapsNamesAndStopsAtAMalformedEntry()
+        public void GetIPSMapsNamesAndSkipsAnEntryWithoutASeparator()
         {
             Assert.Equal("127.0.0.2", NewEquip().GetIPS()["PLC1"]);
-            Assert.Equal(new[] { "A" }, NewEquip("A", "A:127.0.0.4;B;C:127.0.0.5").GetIPS().Keys);
+            Assert.Equal(new[] { "A", "C" }, NewEquip("A", "A:127.0.0.4;B;C:127.0.0.5").GetIPS().Keys);
         }
 
         [Fact]

@@ -77,6 +77,8 @@ namespace Zenrolor.Equip.OMRON.FINS
             try
             {
                 plc_Socket = new TcpClient();
+                // ReadData waits this long for a reply.
+                plc_Socket.ReceiveTimeout = 3000;
                 // Only SocketException is caught here; a malformed IP or port throws
                 // FormatException to the caller.
                 plc_Socket.Connect(IPAddress.Parse(_plcIP), int.Parse(_tcpPort));
@@ -85,6 +87,7 @@ namespace Zenrolor.Equip.OMRON.FINS
             catch (SocketException ex)
             {
                 ICSharpCode.Core.LoggingService.Error("PLC连接失败：" + ex.Message);
+                plc_Socket.Close();
                 result = false;
                 return result;
             }
@@ -93,7 +96,7 @@ namespace Zenrolor.Equip.OMRON.FINS
 
             //-- 回傳值解析 --//
             byte[] recv = ReadData();
-            // The reply must be exactly 24 bytes; a reply split across reads fails the handshake.
+            // The reply must be exactly 24 bytes.
             if (recv.Length == 24)
             {
                 if (recv[8] != 0x00 || recv[9] != 0x00 || recv[10] != 0x00 || recv[11] != 0x01 ||
@@ -210,7 +213,8 @@ namespace Zenrolor.Equip.OMRON.FINS
                 }
                 else
                 {
-                    tmpstr1 += Convert.ToString((int)buff[i], 16).PadLeft(4, '0');
+                    // A negative value goes as its 16-bit two's complement; -1 gives "ffff".
+                    tmpstr1 += Convert.ToString((ushort)buff[i], 16).PadLeft(4, '0');
                 }
             }
             byte[] stcpcomm = StringToBytes16(tmpstr1);
@@ -242,16 +246,25 @@ namespace Zenrolor.Equip.OMRON.FINS
 
         private byte[] ReadData()
         {
-            // Busy-polls until some bytes arrive, then reads only what is available at that
-            // moment.
+            // Polls until some bytes arrive, for at most ReceiveTimeout, then reads the 8-byte
+            // FINS/TCP header and the number of bytes its length field gives, which may come in
+            // several pieces.
             int availLen = plc_Socket.Available;
+            DateTime deadline = DateTime.Now.AddMilliseconds(plc_Socket.ReceiveTimeout);
             while (availLen == 0)
             {
+                if (DateTime.Now > deadline)
+                {
+                    throw new TimeoutException("PLC未应答");
+                }
                 availLen = plc_Socket.Available;
                 System.Threading.Thread.Sleep(10);
             }
-            byte[] inputMsg = new byte[availLen];
-            myNetworkStream.Read(inputMsg, 0, availLen);
+            byte[] inputMsg = new byte[8];
+            myNetworkStream.ReadExactly(inputMsg, 0, 8);
+            availLen = 8 + (inputMsg[4] << 24 | inputMsg[5] << 16 | inputMsg[6] << 8 | inputMsg[7]);
+            Array.Resize(ref inputMsg, availLen);
+            myNetworkStream.ReadExactly(inputMsg, 8, availLen - 8);
             myNetworkStream.Flush();
             return inputMsg;
         }

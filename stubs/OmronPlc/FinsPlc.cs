@@ -102,7 +102,11 @@ namespace OmronPlc
                             stream.Write(Frame(Reply(3, 3)));
                             return;
                         }
-                        stream.Write(Frame(reply));
+                        // The header and the rest go as two pieces, as they may arrive over a network.
+                        byte[] frame = Frame(reply);
+                        stream.Write(frame, 0, 8);
+                        Thread.Sleep(20);
+                        stream.Write(frame, 8, frame.Length - 8);
                     }
                 }
                 catch (IOException)

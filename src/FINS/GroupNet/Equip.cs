@@ -33,9 +33,9 @@ namespace Zenrolor.Equip.OMRON.FINS.GroupNet
             {
                 if (!string.IsNullOrEmpty(connType.IPList))
                 {
-                    // Expected format is "name:ip;name:ip". An entry without ':' or a repeated
-                    // name throws. The catch logs it, stops parsing, and returns only the entries
-                    // added so far.
+                    // Expected format is "name:ip;name:ip". An entry without ':' is skipped. A
+                    // repeated name throws; the catch logs it, stops parsing, and returns only the
+                    // entries added so far.
                     string[] ss = connType.IPList.Split(';');
                     if (ss != null && ss.Length > 0)
                     {
@@ -44,7 +44,7 @@ namespace Zenrolor.Equip.OMRON.FINS.GroupNet
                             if (!string.IsNullOrEmpty(s))
                             {
                                 string[] arr = s.Split(':');
-                                if (arr != null && arr.Length > 0)
+                                if (arr != null && arr.Length > 1)
                                 {
                                     _dicIP.Add(arr[0], arr[1]);
                                 }
@@ -99,12 +99,11 @@ namespace Zenrolor.Equip.OMRON.FINS.GroupNet
                 }
                 this.State = false;
                 _socketFactory = GetTcpFactory();
-                // The bool returned by creatConn is ignored. Success is judged only by the socket
-                // being connected.
-                _socketFactory.creatConn();
-
-                if (!_socketFactory.MainTCPSocket.Connected)
+                // Open only when the handshake in creatConn succeeded and the socket is connected;
+                // otherwise the socket is closed.
+                if (!_socketFactory.creatConn() || !_socketFactory.MainTCPSocket.Connected)
                 {
+                    _socketFactory.MainTCPSocket.Close();
                     this.State = false;
                     return this.State;
                 }
