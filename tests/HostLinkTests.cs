@@ -84,6 +84,14 @@ namespace OmronTests
             Assert.True(_equip.Open());
             Assert.True(_equip.State);
             Assert.True(Factory.MainSerialPort.IsOpen);
+
+            // A second Equip on the shared port opens too; when it closes the port, the first
+            // opens it again.
+            Equip other = new Equip { Name = "PLC2", Main = _equip.Main };
+            Assert.True(other.Open());
+            other.Close();
+            object[] buff;
+            Assert.True(_equip.Read("100", 0, 1, out buff));
         }
 
         [Fact]
@@ -186,6 +194,24 @@ namespace OmronTests
             Assert.False(_equip.Read("DM", 0, 1, out buff));
             Assert.False(_equip.Read("9990", 0, 20, out buff));
             Assert.False(_equip.State);
+
+            // An end code with no data, on a block read as hex.
+            int[] words;
+            Assert.Equal("04", Factory.Read(3016, 6980, 20, out words));
+        }
+
+        [Fact]
+        public void ReadAndWriteFailWhenThePlcDoesNotAnswer()
+        {
+            _line.Device.Stop();
+            object[] buff;
+            Assert.False(_equip.Read("100", 0, 1, out buff));
+            Assert.False(_equip.Write(100, 0, new object[] { 1 }));
+            _line.Device.Start();
+            _line.Device.Words[100] = 0x0042;
+
+            Assert.True(_equip.Read("100", 0, 1, out buff));
+            Assert.Equal(42, buff[0]);
         }
     }
 }

@@ -18,6 +18,10 @@ namespace Zenrolor.Equip.OMRON.HostLink
         private SerialPort _mainSerialPort;
         private string _stationNum = "00", _portName = "COM1";
         private int _baudRate = 9600, _dataBits = 7, _buffSize = 1024;
+        /// <summary>
+        /// How long Read and Write wait for the end of a reply, in milliseconds.
+        /// </summary>
+        private int _replyTimeout = 3000;
         private Parity _parity = Parity.Even;
         private StopBits _stopBits = StopBits.Two;
         private string _recivedResultMsg = string.Empty;
@@ -109,15 +113,22 @@ namespace Zenrolor.Equip.OMRON.HostLink
                     string tmpStr = string.Format("@{0}RD{1}", _stationNum, FillZero(start.ToString(), 4));
                     tmpStr += FillZero(len.ToString(), 4);
                     _mainSerialPort.Write(FCS(tmpStr));
+                    DateTime deadline = DateTime.Now.AddMilliseconds(_replyTimeout);
                     System.Threading.Thread.Sleep(2);
                     string inputMsg;
                     inputMsg = _mainSerialPort.ReadExisting();
                     _mainSerialPort.DiscardOutBuffer();
                     _recivedResultMsg += inputMsg;
                     // Polls until the most recent piece received ends with a carriage return. Only
-                    // that latest piece is checked, not the accumulated text.
+                    // that latest piece is checked, not the accumulated text. With no such piece
+                    // by the deadline, what came is dropped and the call fails.
                     while (string.IsNullOrEmpty(inputMsg) || inputMsg.Substring(inputMsg.Length - 1, 1) != "\r")
                     {
+                        if (DateTime.Now > deadline)
+                        {
+                            _recivedResultMsg = string.Empty;
+                            break;
+                        }
                         inputMsg = _mainSerialPort.ReadExisting();
                         _recivedResultMsg += inputMsg;
                         _mainSerialPort.DiscardOutBuffer();
@@ -133,9 +144,9 @@ namespace Zenrolor.Equip.OMRON.HostLink
                         for (int i = 0; i < len; i++)
                         {
                             // Data starts at character 7 with 4 characters per word; word 2, for
-                            // example, is characters 15 to 18. A short reply stops the loop and
-                            // leaves the remaining words at 0.
-                            if (_lastRecivedMsg.Length <= 7 + i * 4)
+                            // example, is characters 15 to 18. The FCS, "*" and CR follow the data. A
+                            // short reply stops the loop and leaves the remaining words at 0.
+                            if (_lastRecivedMsg.Length < 7 + i * 4 + 8)
                             {
                                 break;
                             }
@@ -198,6 +209,7 @@ namespace Zenrolor.Equip.OMRON.HostLink
                         tmpStr += DectoBCD(buff[i].ToString());
                     }
                     _mainSerialPort.Write(FCS(tmpStr));
+                    DateTime deadline = DateTime.Now.AddMilliseconds(_replyTimeout);
                     System.Threading.Thread.Sleep(2);
                     string inputMsg;
                     inputMsg = _mainSerialPort.ReadExisting();
@@ -205,6 +217,11 @@ namespace Zenrolor.Equip.OMRON.HostLink
                     _recivedResultMsg += inputMsg;
                     while (string.IsNullOrEmpty(inputMsg) || inputMsg.Substring(inputMsg.Length - 1, 1) != "\r")
                     {
+                        if (DateTime.Now > deadline)
+                        {
+                            _recivedResultMsg = string.Empty;
+                            break;
+                        }
                         inputMsg = _mainSerialPort.ReadExisting();
                         _recivedResultMsg += inputMsg;
                         _mainSerialPort.DiscardOutBuffer();

@@ -33,6 +33,8 @@ namespace OmronPlc
         public void Start()
         {
             _port.Open();
+            // Switched on, it hears nothing that was sent while it was off.
+            _port.DiscardInBuffer();
             new Thread(() =>
             {
                 try

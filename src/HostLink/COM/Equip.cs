@@ -53,9 +53,9 @@ namespace Zenrolor.Equip.OMRON.HostLink.COM
             {
                 try
                 {
-                    // Returns early if this object already opened, or if the shared port is open.
-                    // The port may have been opened by another Equip using the same factory.
-                    if (_isOpen || _serialPortFactory != null && _serialPortFactory.MainSerialPort.IsOpen)
+                    // Returns early if the shared port is open. The port may have been opened, or
+                    // closed, by another Equip using the same factory.
+                    if (GetSerialPortFactory().MainSerialPort.IsOpen)
                     {
                         return true;
                     }
