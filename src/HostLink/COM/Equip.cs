@@ -53,15 +53,15 @@ namespace Zenrolor.Equip.OMRON.HostLink.COM
             {
                 try
                 {
+                    _serialPortFactory = GetSerialPortFactory();
                     // Returns early if the shared port is open. The port may have been opened, or
                     // closed, by another Equip using the same factory.
-                    if (GetSerialPortFactory().MainSerialPort.IsOpen)
+                    if (_serialPortFactory.MainSerialPort.IsOpen)
                     {
                         return true;
                     }
                     // State is cleared before the attempt so that an exception leaves it false.
                     this.State = false;
-                    _serialPortFactory = GetSerialPortFactory();
                     // SerialPort.Open throws when the port cannot be opened (for example, missing
                     // or in use); the catch below turns that into false.
                     _serialPortFactory.MainSerialPort.Open();
