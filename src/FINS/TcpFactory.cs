@@ -7,11 +7,6 @@ namespace Zenrolor.Equip.OMRON.FINS
     public class TcpFactory
     {
         /// <summary>
-        /// Never assigned: GetInstance always constructs a new object.
-        /// </summary>
-        private static TcpFactory _instance;
-
-        /// <summary>
         /// Both node numbers come from bytes 19 and 23 of the handshake reply in creatConn.
         /// </summary>
         private byte client_node_no;
@@ -118,29 +113,23 @@ namespace Zenrolor.Equip.OMRON.FINS
         {
             lock (this)
             {
-                string tmpstr = "";
-                byte[] stcp = null;
                 // sindex runs from 1 to 99 and its decimal text is parsed as hex, so 42 is sent as
                 // 0x42. The reply must echo it at byte 25.
                 var rd = new Random((int)DateTime.Now.Ticks);
                 int sindex = rd.Next(1, 100);
-                byte[] shead;
-                string tmpstr1;
-                byte[] stcpcomm;
-                byte[] rtcp;
-                tmpstr = "46494E530000001A";
+                string tmpstr = "46494E530000001A";
                 tmpstr += "0000000200000000";
-                stcp = StringToBytes16(tmpstr);
-                shead = new byte[] { 0x80, 0x00, 0x02, 0x00, server_node_no, 0x00, 0x00, client_node_no, 0x00, Convert.ToByte(sindex.ToString(), 16), 0x01, 0x01 };
-                tmpstr1 = "82";//数据内存area code                               
+                byte[] stcp = StringToBytes16(tmpstr);
+                byte[] shead = new byte[] { 0x80, 0x00, 0x02, 0x00, server_node_no, 0x00, 0x00, client_node_no, 0x00, Convert.ToByte(sindex.ToString(), 16), 0x01, 0x01 };
+                string tmpstr1 = "82";//数据内存area code                               
                 // The address is block plus start in hex; for example, 100 plus 5 gives "0069".
                 tmpstr1 += Convert.ToString(block + start, 16).PadLeft(4, '0');//起始地址；16进制
                 tmpstr1 += "00";
                 tmpstr1 += Convert.ToString(len, 16).PadLeft(4, '0');
-                stcpcomm = StringToBytes16(tmpstr1);
+                byte[] stcpcomm = StringToBytes16(tmpstr1);
 
                 WriteData(Combin(stcp, shead, stcpcomm));
-                rtcp = ReadData();
+                byte[] rtcp = ReadData();
                 buff = new object[len];
                 // These are fixed offsets into the reply; a reply shorter than 30 bytes throws
                 // IndexOutOfRangeException.

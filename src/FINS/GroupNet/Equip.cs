@@ -152,7 +152,7 @@ namespace Zenrolor.Equip.OMRON.FINS.GroupNet
 
                 for (int i = 0; i < n; i++)
                 {
-                    object[] buffs = new object[MAXLEN];
+                    object[] buffs;
                     Result = ReadByLen(block, start + i * MAXLEN, MAXLEN, out buffs);
                     if (!Result)
                     {
@@ -166,7 +166,7 @@ namespace Zenrolor.Equip.OMRON.FINS.GroupNet
                 }
                 if (m > 0)
                 {
-                    object[] buffs = new object[m];
+                    object[] buffs;
                     Result = ReadByLen(block, start + n * MAXLEN, m, out buffs);
 
                     if (!Result)
@@ -209,8 +209,7 @@ namespace Zenrolor.Equip.OMRON.FINS.GroupNet
                     return false;
                 }
 
-                int lenbuff = len;
-                object[] values = new object[len];
+                object[] values;
                 int blockId = Convert.ToInt32(block);
                 bool result = _socketFactory.Read(blockId, start, len, out values);
 
@@ -221,12 +220,7 @@ namespace Zenrolor.Equip.OMRON.FINS.GroupNet
                 }
                 this.State = true;
 
-                int _len = len;
-                if (_len > lenbuff)
-                {
-                    _len = lenbuff;
-                }
-                for (int i = 0; i < _len; i++)
+                for (int i = 0; i < len; i++)
                 {
                     int tmp = 0;
                     // A null element throws here, inside the lock and outside any catch.
@@ -261,7 +255,6 @@ namespace Zenrolor.Equip.OMRON.FINS.GroupNet
                         return false;
                     }
 
-                    bool Result = true;
                     int[] values = new int[buff.Length];
                     for (int i = 0; i < buff.Length; i++)
                     {
@@ -270,12 +263,7 @@ namespace Zenrolor.Equip.OMRON.FINS.GroupNet
                         values[i] = outvalue;
                     }
 
-                    Result = _socketFactory.Write(block, start, values);
-                    if (!Result)
-                    {
-                        return false;
-                    }
-                    return Result;
+                    return _socketFactory.Write(block, start, values);
                 }
                 catch (Exception)
                 {
