@@ -171,15 +171,13 @@ namespace Zenrolor.Equip.OMRON.HostLink
                     }
                     else
                     {
-                        int[] tem = new int[1];
-                        buff = tem;
+                        buff = new int[1];
                         return string.Empty;
                     }
                 }
                 else
                 {
-                    int[] tem = new int[1];
-                    buff = tem;
+                    buff = new int[1];
                     return "COM is Not Open!";
                 }
             }
@@ -290,11 +288,11 @@ namespace Zenrolor.Equip.OMRON.HostLink
             // "AB03*\r".
             Char[] c = Str.ToCharArray();
             int x = 0;
-            foreach (char wa in c)
+            foreach (char ch in c)
             {
-                x = x ^ Convert.ToInt16(wa);
+                x = x ^ Convert.ToInt16(ch);
             }
-            string txstr = string.Format("{0:X2}", Convert.ToUInt32(x));
+            string txstr = string.Format("{0:X2}", x);
             return Str + txstr + "*" + Convert.ToChar(13);
         }
 

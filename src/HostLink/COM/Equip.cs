@@ -32,11 +32,11 @@ namespace Zenrolor.Equip.OMRON.HostLink.COM
             string stopBits = ct.StopBits;
 
             // BuffSize becomes both the read and write buffer size of the serial port.
-            var key = ct.BuffSize;
+            int buffSize = ct.BuffSize;
 
             // GetInstance only constructs on its first call. Later calls with different port or
             // station values get the existing instance back unchanged.
-            _serialPortFactory = SerialPortFactory.GetInstance(stationNum, portName, baudRate, parity, dataBits, stopBits, key);
+            _serialPortFactory = SerialPortFactory.GetInstance(stationNum, portName, baudRate, parity, dataBits, stopBits, buffSize);
 
             return _serialPortFactory;
         }
@@ -123,7 +123,7 @@ namespace Zenrolor.Equip.OMRON.HostLink.COM
                     // the remaining slots stay null.
                     for (int i = 0; i < n; i++)
                     {
-                        object[] buffs = new object[MAXLEN];
+                        object[] buffs;
                         Result = ReadByLen(block, start + i * MAXLEN, MAXLEN, out buffs);
                         if (!Result)
                         {
@@ -139,7 +139,7 @@ namespace Zenrolor.Equip.OMRON.HostLink.COM
                     // true with an empty buff.
                     if (m > 0)
                     {
-                        object[] buffs = new object[m];
+                        object[] buffs;
                         Result = ReadByLen(block, start + n * MAXLEN, m, out buffs);
 
                         if (!Result)
@@ -185,8 +185,7 @@ namespace Zenrolor.Equip.OMRON.HostLink.COM
                     return false;
                 }
 
-                int lenbuff = len;
-                int[] values = new int[len];
+                int[] values;
                 // block must parse as an integer. ReadByLen has no catch, so a FormatException
                 // reaches the catch in Read.
                 int blockId = Convert.ToInt32(block);
@@ -203,12 +202,7 @@ namespace Zenrolor.Equip.OMRON.HostLink.COM
                 }
                 this.State = true;
 
-                int _len = len;
-                if (_len > lenbuff)
-                {
-                    _len = lenbuff;
-                }
-                for (int i = 0; i < _len; i++)
+                for (int i = 0; i < len; i++)
                 {
                     int tmp = values[i];
                     // Values above 65535 are mapped to 65535 - tmp; for example, 65536 becomes -1.
